@@ -55,7 +55,7 @@ namespace zalnetec.awm.launcher
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            new Thread(() =>
+            var thread = new Thread(() =>
             {
                 var log = new StringBuilder("Starte awm launcher...");
                 try
@@ -136,7 +136,10 @@ namespace zalnetec.awm.launcher
                         }
                     }
                 }
-            }).Start();
+            });
+            // the SaveFileDialog shown on this thread needs STA
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
         }
     }
 }
