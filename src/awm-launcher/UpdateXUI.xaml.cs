@@ -35,7 +35,7 @@ namespace zalnetec.awm.launcher
             for (int progress = 0; progress < 100; progress += 10)
             {
                 DisplayProgress(progress);
-                Thread.Sleep((int)(milliseconds / 10d));
+                Thread.Sleep(milliseconds / 10);
             }
         }
 
