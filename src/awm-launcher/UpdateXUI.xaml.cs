@@ -60,7 +60,7 @@ namespace zalnetec.awm.launcher
                 var log = new StringBuilder("Starte awm launcher...");
                 try
                 {
-                    string exeFilename = System.Reflection.Assembly.GetExecutingAssembly().Location;
+                    string exeFilename = Assembly.GetExecutingAssembly().Location;
                     string updatePath = Path.GetDirectoryName(exeFilename);
 
                     string awmExe = Path.Combine(updatePath, "awm.exe");

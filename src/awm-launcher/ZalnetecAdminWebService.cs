@@ -13,7 +13,7 @@ namespace zalnetec.awm.launcher
         {
             get
             {
-                return new System.Uri(UpdateUrlTemplate).Host;
+                return new Uri(UpdateUrlTemplate).Host;
             }
         }
 
