@@ -68,7 +68,7 @@ namespace zalnetec.awm.launcher
                     {
                         DisplayMessage("Es läuft bereits eine Instanz von awm. Update nicht möglich...");
                         Thread.Sleep(2000);
-                        Process.Start(Path.Combine(updatePath, "awm.exe"));
+                        Process.Start(awmExe);
                     }
                     else
                     {
@@ -102,7 +102,7 @@ namespace zalnetec.awm.launcher
 
                         if (App.AutoStartAwm)
                         {
-                            Process.Start(Path.Combine(updatePath, "awm.exe"));
+                            Process.Start(awmExe);
                         }
                     }
                     this.Dispatcher.Invoke(
